@@ -66,8 +66,8 @@ namespace Setup
                     slFile  = "Silverlight_x64.exe";
 
                 string slPath = Path.Combine(Path.GetTempPath(), slFile);
-                WebClient client = new WebClient();
-                client.DownloadFile("https://media.syvorio.example/install/bc/" + slFile , slPath);
+                using (WebClient client = new WebClient())
+                    client.DownloadFile("https://media.syvorio.example/install/bc/" + slFile , slPath);
                 
                 Process p = new Process();
                 p.StartInfo.FileName = slPath;
@@ -77,6 +77,8 @@ namespace Setup
                 if (Environment.OSVersion.Version.Major >= 6)
                 {
                     p.StartInfo.Verb = "runas";
+                    p.StartInfo.UseShellExecute = true;
+                    p.StartInfo.RedirectStandardOutput = false;
                 }
 
 
@@ -90,11 +92,12 @@ namespace Setup
                     }
                 });
 
-                // Start the process and begin the asynchronous reading of the output stream.
+                // Start the process and begin the asynchronous reading of the output stream when it is redirected.
                 netOutput = new StringBuilder();
                 p.StartInfo.RedirectStandardError = false;
                 p.Start();
-                p.BeginOutputReadLine();
+                if (p.StartInfo.RedirectStandardOutput)
+                    p.BeginOutputReadLine();
                 p.WaitForExit();
                 p.Close();
                 File.Delete(slPath);
@@ -117,8 +120,8 @@ namespace Setup
             System.ComponentModel.BackgroundWorker worker = new System.ComponentModel.BackgroundWorker();
             worker.DoWork += new System.ComponentModel.DoWorkEventHandler((o, ev) =>
             {
-                WebClient client = new WebClient();
-                client.DownloadFile(xap, "syvorio.xap");
+                using (WebClient client = new WebClient())
+                    client.DownloadFile(xap, "syvorio.xap");
 
                 ok = UpdateXap(xap);
                 File.Delete("syvorio.xap");
@@ -135,6 +138,10 @@ namespace Setup
                 if (ok)
                 {
                     MessageBox.Show("Mise à jour effectuée avec succès.");
+                }
+                else if (ea.Error != null)
+                {
+                    MessageBox.Show(ea.Error.Message);
                 }
 
             });
@@ -162,8 +169,8 @@ namespace Setup
                     return;
                 }
 
-                WebClient client = new WebClient();
-                client.DownloadFile(xap, "syvorio.xap");
+                using (WebClient client = new WebClient())
+                    client.DownloadFile(xap, "syvorio.xap");
 
                 ok = InstallXap(xap);
 
