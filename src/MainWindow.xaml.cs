@@ -57,7 +57,7 @@ namespace Setup
  
         }
 
-        private void installSiverlight()
+        private void InstallSilverlight()
         {
             try
             {
@@ -161,7 +161,7 @@ namespace Setup
             worker.DoWork += new System.ComponentModel.DoWorkEventHandler((o, ev) =>
             {
                 if (!SilverlightInstalled())
-                    installSiverlight();
+                    InstallSilverlight();
 
                 if (!SilverlightInstalled())
                 {
