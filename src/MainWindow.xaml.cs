@@ -325,7 +325,7 @@ namespace Setup
             return false;
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void btnBC_Click(object sender, RoutedEventArgs e)
         {
             Install("Https://bc.syvorio.example/clientbin/syvorio.xap");
         }
