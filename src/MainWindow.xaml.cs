@@ -240,7 +240,7 @@ namespace Setup
 
         public bool UpdateXap(string xap)
         {
-            string ooBFolder = Environment.ExpandEnvironmentVariables("%LOCALAPPDATA%\\Microsoft\\Silverlight\\OutOfBrowser");
+            string oobFolder = Environment.ExpandEnvironmentVariables("%LOCALAPPDATA%\\Microsoft\\Silverlight\\OutOfBrowser");
             string oobSubFolder = "";
 
             if (xap.Contains("bc.syvorio.example"))
@@ -253,10 +253,10 @@ namespace Setup
             if (string.IsNullOrEmpty(oobSubFolder))
                 return false;
 
-            if (! Directory.Exists(ooBFolder))
+            if (! Directory.Exists(oobFolder))
                 return false;
 
-            List<string> folders = Directory.EnumerateDirectories(ooBFolder).ToList();
+            List<string> folders = Directory.EnumerateDirectories(oobFolder).ToList();
             if (folders.Count == 0)
                 return false;
 
@@ -284,7 +284,7 @@ namespace Setup
 
         public bool XapInstalled(string xap)
         {
-            string ooBFolder = Environment.ExpandEnvironmentVariables("%LOCALAPPDATA%\\Microsoft\\Silverlight\\OutOfBrowser");
+            string oobFolder = Environment.ExpandEnvironmentVariables("%LOCALAPPDATA%\\Microsoft\\Silverlight\\OutOfBrowser");
             string oobSubFolder = "";
 
             if (xap.Contains("bc.syvorio.example"))
@@ -297,10 +297,10 @@ namespace Setup
             if (string.IsNullOrEmpty(oobSubFolder))
                 return false;
 
-            if ( ! Directory.Exists(ooBFolder))
+            if ( ! Directory.Exists(oobFolder))
                 return false;
 
-            List<string> folders = Directory.EnumerateDirectories(ooBFolder).ToList();
+            List<string> folders = Directory.EnumerateDirectories(oobFolder).ToList();
             if (folders.Count == 0)
                 return false;
              
