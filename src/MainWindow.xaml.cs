@@ -306,9 +306,6 @@ namespace Setup
              
             try
             {
-                string currentDirectory = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                string xapAg = System.IO.Path.Combine(currentDirectory, "syvorio.xap");
-
                 foreach (string s in folders)
                 {
                     if (s.ToUpper().Contains(oobSubFolder.ToUpper()))
