@@ -117,8 +117,8 @@ namespace Setup
             btnA.IsEnabled = false;
 
             bool ok = false;
-            System.ComponentModel.BackgroundWorker worker = new System.ComponentModel.BackgroundWorker();
-            worker.DoWork += new System.ComponentModel.DoWorkEventHandler((o, ev) =>
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.DoWork += new DoWorkEventHandler((o, ev) =>
             {
                 using (WebClient client = new WebClient())
                     client.DownloadFile(xap, "syvorio.xap");
@@ -127,7 +127,7 @@ namespace Setup
                 File.Delete("syvorio.xap");
             });
 
-            worker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler((s, ea) =>
+            worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler((s, ea) =>
             {
                 sbProgress.Visibility = Visibility.Hidden;
                 btnBC.IsEnabled = true;
@@ -157,8 +157,8 @@ namespace Setup
             btnA.IsEnabled = false;
 
             bool ok = false;
-            System.ComponentModel.BackgroundWorker worker = new System.ComponentModel.BackgroundWorker();
-            worker.DoWork += new System.ComponentModel.DoWorkEventHandler((o, ev) =>
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.DoWork += new DoWorkEventHandler((o, ev) =>
             {
                 if (!SilverlightInstalled())
                     InstallSilverlight();
@@ -177,7 +177,7 @@ namespace Setup
                 File.Delete("syvorio.xap");
             });
 
-            worker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler((s, ea) =>
+            worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler((s, ea) =>
             {
                 sbProgress.Visibility = Visibility.Hidden;
                 btnBC.IsEnabled = true;
@@ -263,8 +263,8 @@ namespace Setup
             try
             {
 
-                string currentDirectory = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                string xapAg = System.IO.Path.Combine(currentDirectory, "syvorio.xap");
+                string currentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                string xapAg = Path.Combine(currentDirectory, "syvorio.xap");
 
                 foreach (string s in folders)
                 {                    
